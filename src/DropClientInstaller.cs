@@ -1,6 +1,6 @@
 using Raldator.ClientLibUtils;
 using Raldator.LibUtils;
-using Raldator.ProductSettings;
+using Raldator; using static Raldator.ProductSettings;
 using System;
 using System.Collections;
 using System.Configuration.Install;

@@ -8,7 +8,7 @@ using Raldator.ClientLibUtils;
 using Raldator.LibUtils;
 using System.Threading;
 using System.Configuration;
-using Raldator.ProductSettings;
+using Raldator; using static Raldator.ProductSettings;
 
 
 namespace DropClientService

@@ -46,9 +46,8 @@ namespace DropClientService
 		// ==========================================================
 		public bool FinishedProcessing
 		{
-			// Only the inbox and split monitors count here; merge and XML process monitors are not
-			// consulted.
-			get	{ return InboxFolderMonitor.FinishedProcessing && SplitFolderMonitor.FinishedProcessing; }
+			// Every folder monitor's thread must have ended.
+			get	{ return InboxFolderMonitor.FinishedProcessing && SplitFolderMonitor.FinishedProcessing && MergeFolderMonitor.FinishedProcessing && XmlProcessFolderMonitor.FinishedProcessing; }
 		}
 
 		// ==========================================================

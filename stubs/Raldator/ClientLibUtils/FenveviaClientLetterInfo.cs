@@ -1,0 +1,27 @@
+// Stand-in for the maker's Raldator.ClientLibUtils letter: a PDF file and what is posted with it.
+using System;
+using System.IO;
+
+namespace Raldator.ClientLibUtils
+{
+    public partial class FenveviaClientLetterInfo
+    {
+        public FenveviaClientLetterInfo(string _sPdfFileName)
+        {
+            PdfFileName = _sPdfFileName;
+            Name = Path.GetFileNameWithoutExtension(_sPdfFileName);
+            SubmitCode = "";
+        }
+
+        public string PdfFileName { get; set; }
+        public string Name { get; set; }
+        public string SubmitCode { get; set; }
+        public bool PreviouslySubmitted { get; set; }
+        public int PageCount { get; set; }
+
+        public void LoadFromPdfFile(bool _bLoadText = true)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
