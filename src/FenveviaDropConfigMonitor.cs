@@ -207,9 +207,7 @@ namespace DropClientService
 		// ==========================================================
 		public string ToStatusString()
 		{
-			// The StringBuilder(int) overload treats Index as a capacity, so the index itself is
-			// not written into the string.
-			StringBuilder sb = new StringBuilder(Configuration.Index);
+			StringBuilder sb = new StringBuilder(Configuration.Index.ToString());
 			// Fields are separated by '~', so a title or error message containing '~' shifts the
 			// fields a reader sees.
 			sb.Append("~" + Configuration.Title);

@@ -297,6 +297,7 @@ namespace DropClientService
                     else
                     {
                         Parent.Status = FenveviaDropConfigMonitor.StatusType.PostFailure;
+                        Parent.FilesFailed++;
                         FenveviaTracer.Error("() [{0}] - file '{1}'  with SubmitCode '{2}' post failed. {3}",
                             this.DropConfig.Title, _CLI.PdfFileName, _CLI.SubmitCode, strPLEXMessage);
                         // The error code is included in the name of the failed file, so the cause

@@ -133,6 +133,7 @@ namespace DropClientService
             // The error code goes into the failed file name so the failures of different files can
             // be told apart in the folder.
             this.Parent.Status = FenveviaDropConfigMonitor.StatusType.PostFailure;
+            this.Parent.FilesFailed++;
             Utils.FileForceMove(_sAddressFile,
               Path.Combine(this.DropConfig.FailedFolder, GetSubmitCodeStampedFilename(_sAddressFile, _sSubmitCode, _PLEX.Code)));
 

@@ -29,9 +29,19 @@ namespace Raldator.ClientLibUtils
             File.WriteAllText(_sLinkFile, string.Format("[Shortcut]{0}Target={1}{0}Arguments={2}{0}", Environment.NewLine, _sTarget, _sArguments));
         }
 
+        /// <summary>
+        /// The settings' "SMTP server", "SMTP port" (25 when empty) and "SMTP from", unless a
+        /// sender address is given.
+        /// </summary>
         public static FenveviaSmtpInfo GetSmtpInfo(FenveviaConfigSettings _Settings, string _sFrom)
         {
-            return new FenveviaSmtpInfo { Server = _Settings["SMTP server"] };
+            int nPort;
+            return new FenveviaSmtpInfo
+            {
+                Server = _Settings["SMTP server"],
+                Port = int.TryParse(_Settings["SMTP port"], out nPort) ? nPort : 25,
+                From = _sFrom ?? _Settings["SMTP from"]
+            };
         }
 
         public static bool IsWordDoc(string _sFilename)
