@@ -14,15 +14,6 @@ namespace DropClientService.Tests
 {
     public class CommsTests
     {
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int nPort = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return nPort;
-        }
-
         /// <summary> Calls the Inbox's callback as the poster does when the web API answers. </summary>
         static void PostFinished(DropTestEnvironment _env, string _sName, FenveviaPostLetterException _PLEX)
         {
@@ -43,7 +34,7 @@ namespace DropClientService.Tests
         {
             using (var env = new DropTestEnvironment())
             {
-                string sAddress = "net.tcp://127.0.0.1:" + FreePort() + "/";
+                string sAddress = "net.tcp://127.0.0.1:" + DropTestEnvironment.FreePort() + "/";
                 env.Settings["commshost"] = sAddress;
                 env.StartService();
                 PostFinished(env, "good.pdf", null);

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Raldator;
@@ -26,6 +28,17 @@ namespace DropClientService.Tests
             DataPath = Path.Combine(Path.GetTempPath(), sBrand);
             Run(true, "/BrandName=" + sBrand, "/AppName=Mail", "/Webservice=" + _sWebservice, "/UserId=" + _sUserId,
                 "/Password=" + _sPassword, "/DataPath=" + DataPath, "/DefCfg=true");
+            // Mono serves no net.pipe client and its listener writes to the console: net.tcp here.
+            Settings["commshost"] = "net.tcp://127.0.0.1:" + FreePort() + "/";
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int nPort = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return nPort;
         }
 
         /// <summary> Runs the installer through the install host. </summary>
@@ -69,6 +82,8 @@ namespace DropClientService.Tests
             if (m_Service == null)
                 return;
             typeof(DropClientService).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(m_Service, null);
+            // The service's process ends after OnStop; here its timer must end with it.
+            ((IDisposable)typeof(DropClientService).GetField("m_UpdateTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m_Service)).Dispose();
             m_Service.Dispose();
             m_Service = null;
         }
