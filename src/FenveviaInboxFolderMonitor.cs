@@ -304,7 +304,7 @@ namespace DropClientService
                         Utils.FileForceMove(_CLI.PdfFileName, Path.Combine(DropConfig.FailedFolder, GetSubmitCodeStampedFilename(_CLI, _PLEX.Code)));
                         var strMessage = string.Format(Resources.InboxMonitor_msg_PostFail,StripInProgressSuffix(_CLI.PdfFileName), _CLI.SubmitCode, strPLEXMessage);
                         Parent.Logger.AddMessage('E', strMessage);
-                        Parent.EventMonitor.AddError(strMessage);
+                        if (Parent.EventMonitor != null) Parent.EventMonitor.AddError(strMessage);
                     }
                 }
             }

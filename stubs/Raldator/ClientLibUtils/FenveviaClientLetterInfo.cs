@@ -1,6 +1,7 @@
 // Stand-in for the maker's Raldator.ClientLibUtils letter: a PDF file and what is posted with it.
 using System;
 using System.IO;
+using UglyToad.PdfPig;
 
 namespace Raldator.ClientLibUtils
 {
@@ -19,9 +20,14 @@ namespace Raldator.ClientLibUtils
         public bool PreviouslySubmitted { get; set; }
         public int PageCount { get; set; }
 
+        /// <summary>
+        /// Opens the PDF (throwing when it is not one) and reads its page count. No caller reads a
+        /// letter's text, so _bLoadText asks for nothing more.
+        /// </summary>
         public void LoadFromPdfFile(bool _bLoadText = true)
         {
-            throw new NotImplementedException();
+            using (PdfDocument doc = PdfDocument.Open(PdfFileName))
+                PageCount = doc.NumberOfPages;
         }
     }
 }

@@ -7,24 +7,35 @@ namespace Raldator.LibUtils
 {
     public static class PdfConverter
     {
-        /// <summary> Writes the PDF beside the document and returns its path. </summary>
+        static readonly object m_Lock = new object();
+
+        /// <summary>
+        /// Writes the PDF beside the document and returns its path. One conversion at a time, with
+        /// a LibreOffice profile of its own in the local temp folder, so that no other soffice
+        /// (another install's, or the user's) takes the job over or locks the profile.
+        /// </summary>
         public static string ConvertWordToPdf(string _sFilename)
         {
             string sOutDir = Path.GetDirectoryName(Path.GetFullPath(_sFilename));
-            var psi = new ProcessStartInfo("soffice", string.Format("--headless --convert-to pdf --outdir \"{0}\" \"{1}\"", sOutDir, _sFilename))
+            string sProfile = new Uri(Path.Combine(ProductSettings.LocalTempFolder, "soffice-profile")).AbsoluteUri;
+            var psi = new ProcessStartInfo("soffice", string.Format("-env:UserInstallation={0} --headless --convert-to pdf --outdir \"{1}\" \"{2}\"",
+                sProfile, sOutDir, Path.GetFullPath(_sFilename)))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            psi.EnvironmentVariables["HOME"] = Path.Combine(Path.GetTempPath(), "soffice-home");
             string sPdf = Path.Combine(sOutDir, Path.GetFileNameWithoutExtension(_sFilename) + ".pdf");
-            using (Process p = Process.Start(psi))
+            lock (m_Lock)
             {
-                string sError = p.StandardError.ReadToEnd() + p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0 || !File.Exists(sPdf))
-                    throw new IOException(string.Format("Conversion of '{0}' to PDF failed: {1}", _sFilename, sError.Trim()));
+                using (Process p = Process.Start(psi))
+                {
+                    var error = p.StandardError.ReadToEndAsync();
+                    string sError = p.StandardOutput.ReadToEnd() + error.Result;
+                    p.WaitForExit();
+                    if (p.ExitCode != 0 || !File.Exists(sPdf))
+                        throw new IOException(string.Format("Conversion of '{0}' to PDF failed: {1}", _sFilename, sError.Trim()));
+                }
             }
             return sPdf;
         }
