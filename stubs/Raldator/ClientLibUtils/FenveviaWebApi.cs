@@ -102,9 +102,14 @@ namespace Raldator.ClientLibUtils
                 "name", _CLI.Name, "comment", _sComment, "reference", _sReference, "pdf", Convert.ToBase64String(File.ReadAllBytes(_CLI.PdfFileName)));
         }
 
-        /// <summary> Posts the CSV of addressees, with its base letter when there is one; returns the addressee count. </summary>
+        /// <summary>
+        /// Posts the CSV of addressees, with its base letter when there is one (the letter takes the
+        /// merge's SubmitCode); returns the addressee count.
+        /// </summary>
         public int PostMerge(FenveviaClientLetterInfo _CLIBase, string _sCsvFile, FenveviaClientTemplateInfo _Template, int _nFlags, string _sSubmitCode)
         {
+            if (_CLIBase != null)
+                _CLIBase.SubmitCode = _sSubmitCode;
             var aFields = new List<string> { "submitcode", _sSubmitCode, "template", _Template == null ? "" : _Template.Name, "flags", _nFlags.ToString(),
                 "name", Path.GetFileName(_sCsvFile), "csv", File.ReadAllText(_sCsvFile) };
             if (_CLIBase != null)
