@@ -111,7 +111,7 @@ namespace Raldator.ClientLibUtils
             if (_CLIBase != null)
                 _CLIBase.SubmitCode = _sSubmitCode;
             var aFields = new List<string> { "submitcode", _sSubmitCode, "template", _Template == null ? "" : _Template.Name, "flags", _nFlags.ToString(),
-                "name", Path.GetFileName(_sCsvFile), "csv", File.ReadAllText(_sCsvFile) };
+                "name", Path.GetFileNameWithoutExtension(_sCsvFile), "csv", File.ReadAllText(_sCsvFile) };
             if (_CLIBase != null)
                 aFields.AddRange(new[] { "letter", _CLIBase.Name, "pdf", Convert.ToBase64String(File.ReadAllBytes(_CLIBase.PdfFileName)) });
             return int.Parse(Call("merge", aFields.ToArray()));
