@@ -24,6 +24,7 @@ namespace Raldator.LibUtils
             Level level;
             TraceLevel = Enum.TryParse(_sLevel, true, out level) ? level : Level.Error;
             TraceFile = _sFile;
+            m_bToEventLog = false;
         }
 
         /// <summary> The app settings' "TraceFile" holds a setting such as "{info}drop.log". </summary>
@@ -35,7 +36,6 @@ namespace Raldator.LibUtils
         /// <summary> "{level}file": the file lies in the common data folder's log folder. </summary>
         public static void Init(string _sTraceSetting, bool traceToEventLog)
         {
-            m_bToEventLog = traceToEventLog;
             Match m = Regex.Match(_sTraceSetting ?? "", @"^\{(\w*)\}(.*)$");
             string sFile = m.Success ? m.Groups[2].Value : _sTraceSetting;
             if (string.IsNullOrEmpty(sFile))
@@ -43,6 +43,7 @@ namespace Raldator.LibUtils
             string sLogFolder = Path.Combine(ProductSettings.CommonDataFolder, "log");
             Utils.CreateDirectoryIfNotExists(sLogFolder);
             Init(m.Success ? m.Groups[1].Value : "error", Path.Combine(sLogFolder, sFile));
+            m_bToEventLog = traceToEventLog;
         }
 
         /// <summary> Re-reads the level from the braces of the settings' trace value. </summary>
