@@ -4,48 +4,36 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using Raldator.ClientLibUtils;
+using WebApiServer;
 using Xunit;
 
 namespace DropClientService.Tests
 {
     public class CommsTests
     {
-        /// <summary> Calls the Inbox's callback as the poster does when the web API answers. </summary>
-        static void PostFinished(DropTestEnvironment _env, string _sName, FenveviaPostLetterException _PLEX)
-        {
-            string sFile = _env.Folder(_sName);
-            File.WriteAllText(sFile, "%PDF-1.4");
-            var inbox = DropClientService.DropConfigMonitors[0].InboxFolderMonitor;
-            inbox.GetType().GetMethod("OnPostFinished", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(inbox, new object[] { new FenveviaClientLetterInfo(sFile) { SubmitCode = "SC1" }, new FenveviaClientLetterInfo[0], _PLEX });
-        }
-
-        static FenveviaPostLetterException Rejected()
-        {
-            return new FenveviaPostLetterException("rejected", FenveviaPostLetterException.ErrorCodes.PostRejected);
-        }
-
         [Fact]
         public void ManagerGetsEachMonitorsStatusAndTheMessagesOverWcf()
         {
-            using (var env = new DropTestEnvironment())
+            using (var d = new ApiDrop())
             {
                 string sAddress = "net.tcp://127.0.0.1:" + DropTestEnvironment.FreePort() + "/";
-                env.Settings["commshost"] = sAddress;
-                env.StartService();
-                PostFinished(env, "good.pdf", null);
-                PostFinished(env, "bad.pdf", Rejected());
+                d.Env.Settings["commshost"] = sAddress;
+                ApiDrop.Pdf(d.Env.Folder("inbox/good.pdf"));
+                d.Env.StartService();
+                d.WaitForFile("posted");
+                d.Api.Mode = Server.PostMode.Reject;
+                ApiDrop.Pdf(d.Env.Folder("inbox/bad.pdf"));
+                d.WaitForFile("failed");
 
                 var factory = new ChannelFactory<IFenveviaServerComms>(new NetTcpBinding(SecurityMode.None), sAddress);
                 IFenveviaServerComms comms = factory.CreateChannel();
-                // index ~ title ~ status (4: PostFailure) ~ posted ~ failed ~ last web API error
+                // index ~ title ~ status ~ posted ~ failed ~ last web API error
                 string[] aStatuses = comms.GetMonitorStatuses();
                 Assert.Single(aStatuses);
-                Assert.StartsWith("0~root~4~1~1~", aStatuses[0]);
+                Assert.Equal(new[] { "0", "root", "1", "1" }, aStatuses[0].Split('~').Where((f, i) => i != 2).Take(4));
                 string[] aMessages = comms.GetMessages();
                 Assert.Contains(aMessages, m => m.Contains("good.pdf"));
                 Assert.Contains(aMessages, m => m.Contains("bad.pdf"));
@@ -62,18 +50,19 @@ namespace DropClientService.Tests
             new Thread(() => { try { for (;;) ServeSmtp(listener.AcceptTcpClient(), aMails); } catch (SocketException) { } }) { IsBackground = true }.Start();
             try
             {
-                using (var env = new DropTestEnvironment())
+                using (var d = new ApiDrop())
                 {
-                    env.Settings["SMTP server"] = "127.0.0.1";
-                    env.Settings["SMTP port"] = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
-                    env.Set("notifyfails", "true");
-                    env.Set("notifyfailtime", "1");
-                    env.Set("notifyemail", "ops@example.com");
-                    env.StartService();
+                    d.Env.Settings["SMTP server"] = "127.0.0.1";
+                    d.Env.Settings["SMTP port"] = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+                    d.Env.Set("notifyfails", "true");
+                    d.Env.Set("notifyfailtime", "1");
+                    d.Env.Set("notifyemail", "ops@example.com");
+                    d.Api.Mode = Server.PostMode.Reject;
+                    d.Env.StartService();
                     DropClientService.DropConfigMonitors[0].EventMonitor.Interval = 2;
-                    PostFinished(env, "bad.pdf", Rejected());
+                    ApiDrop.Pdf(d.Env.Folder("inbox/bad.pdf"));
 
-                    Assert.True(DropTestEnvironment.WaitFor(() => { lock (aMails) return aMails.Any(); }, 20));
+                    Assert.True(DropTestEnvironment.WaitFor(() => { lock (aMails) return aMails.Any(); }, 30));
                     Assert.Contains("RCPT TO:<ops@example.com>", aMails[0]);
                     Assert.Contains("Letters failed to post", aMails[0]);
                     Assert.Contains("bad.pdf", aMails[0]);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Raldator;
 using Raldator.LibUtils;
@@ -119,10 +117,7 @@ namespace DropClientService.Tests
 
         public ApiDrop(string _sPassword = "secret")
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int nPort = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int nPort = DropTestEnvironment.FreePort();
             Env = new DropTestEnvironment("http://127.0.0.1:" + nPort + "/", "user", _sPassword);
             Env.Settings["WebService timeout"] = "2";
             Api = new Server(nPort, Env.Folder("webapi"), new Dictionary<string, string> { { "user", "secret" } }, new[] { "Blank", "Letterhead" }) { HoldSeconds = 4 };
