@@ -292,6 +292,7 @@ namespace DropClientService
 
                     // A second shortcut passes "-startup" to the manager and goes into the all
                     // users Startup folder, so the manager starts at every logon.
+                    File.Delete(tmpFile);
                     tmpFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + ".lnk";
                     appEntry = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "fenveviaDropClientManager.exe");
                     ClientUtils.CreateShortcut(tmpFile, appEntry, "-startup");
@@ -303,6 +304,7 @@ namespace DropClientService
                     container = Path.Combine(container, @"Microsoft\Windows\Start Menu\Programs\Startup");
                     container = Path.Combine(container, "Manage " + ProductSettings.GetProductFeatureName(Feature.Manager) + ".lnk");
                     Utils.FileForceCopy(tmpFile, container);
+                    File.Delete(tmpFile);
 
                     FenveviaTracer.Trace("() - copied startup shortcut ok");
                 }
@@ -415,6 +417,7 @@ namespace DropClientService
                 for (int i = 0; i < 10; i++)
                 {
                     Thread.Sleep(1000);
+                    serviceToStop.Refresh();
                     if (serviceToStop.Status == ServiceControllerStatus.Stopped)
                     {
                         FenveviaTracer.Trace("() - Service Stopped ok");

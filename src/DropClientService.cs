@@ -30,13 +30,12 @@ namespace DropClientService
             FenveviaTracer.Init(ConfigurationManager.AppSettings, traceToEventLog:true);
             FenveviaConfigSettings settings = ClientUtils.OpenClientConfigSettings(Feature.Drop);
             FenveviaTracer.Init(settings["TraceFile-Service"], traceToEventLog: true);
+            InitializeComponent();
             ServiceName = ProductSettings.GetServiceName(Feature.Drop);
 
             // The list is static so FenveviaDropServerComms can read the live monitors without
             // holding a reference to the service.
             DropConfigMonitors = new List<FenveviaDropConfigMonitor>();
-
-            InitializeComponent();
         }
 
         System.Timers.Timer m_UpdateTimer;
@@ -77,7 +76,8 @@ namespace DropClientService
 
         protected override void OnStop()
         {
-            StopAllThreads();
+            m_UpdateTimer.Dispose();
+            lock (m_UpdateTimer) StopAllThreads();
 
             if (m_ClientServerComms != null)
                 m_ClientServerComms.Shutdown();
@@ -92,6 +92,8 @@ namespace DropClientService
         {
             // notify client to reload!
             string reload = Path.Combine(ProductSettings.CommonDataFolder, "reload.me");
+            // A tick that comes while a reload still runs waits for it, then finds the flag gone.
+            lock (m_UpdateTimer)
             if (File.Exists(reload))
             {
                 try
@@ -140,7 +142,7 @@ namespace DropClientService
             FenveviaDropConfig[] configs = FenveviaDropConfig.LoadAllConfigs(settings);
             // The list is cleared before the new set is built, so status queries briefly see no
             // monitors during a reload.
-            DropConfigMonitors.Clear();
+            lock (DropConfigMonitors) DropConfigMonitors.Clear();
             try
             {
                 foreach (FenveviaDropConfig config in configs) 
@@ -156,7 +158,7 @@ namespace DropClientService
 
                             // A monitor is listed before it starts, so StopAllThreads also reaches
                             // one whose StartProcessing threw.
-                            DropConfigMonitors.Add(monitor);
+                            lock (DropConfigMonitors) DropConfigMonitors.Add(monitor);
 
                             monitor.StartProcessing();
                         }
@@ -265,6 +267,7 @@ namespace DropClientService
         {
             List<string> arr = new List<string>();
 
+            lock (DropClientService.DropConfigMonitors)
             foreach (FenveviaDropConfigMonitor monitor in DropClientService.DropConfigMonitors)
                 arr.Add(monitor.ToStatusString());
 
@@ -279,6 +282,7 @@ namespace DropClientService
         {
             List<string> arr = new List<string>();
 
+            lock (DropClientService.DropConfigMonitors)
             foreach (FenveviaDropConfigMonitor monitor in DropClientService.DropConfigMonitors)
                 arr.AddRange(monitor.Logger.GetMessages());
 

@@ -266,7 +266,7 @@ namespace DropClientService
                     Parent.Logger.AddMessage('I', Resources.InboxMonitor_msg_PostSuccess,
                                             StripInProgressSuffix(_CLI.PdfFileName), _CLI.SubmitCode);
                     Parent.Status = FenveviaDropConfigMonitor.StatusType.Good;
-                    Parent.FilesPosted++;
+                    lock (Parent) Parent.FilesPosted++;
                 }
                 else // failure
                 {
@@ -297,7 +297,7 @@ namespace DropClientService
                     else
                     {
                         Parent.Status = FenveviaDropConfigMonitor.StatusType.PostFailure;
-                        Parent.FilesFailed++;
+                        lock (Parent) Parent.FilesFailed++;
                         FenveviaTracer.Error("() [{0}] - file '{1}'  with SubmitCode '{2}' post failed. {3}",
                             this.DropConfig.Title, _CLI.PdfFileName, _CLI.SubmitCode, strPLEXMessage);
                         // The error code is included in the name of the failed file, so the cause
@@ -504,7 +504,7 @@ namespace DropClientService
                             for (int sleeps = 0; sleeps < 10; sleeps++)
                             {
                                 Thread.Sleep(500);
-                                if (!RunLoop)
+                                if (FenveviaFolderMonitor.m_bStopNow)
                                     break;
                             }
 

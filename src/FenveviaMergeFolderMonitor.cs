@@ -81,7 +81,7 @@ namespace DropClientService
           this.Parent.Logger.AddMessage('I', Properties.Resources.MergeMonitor_msg_Success,
             Path.GetFileName(StripInProgressSuffix(_sAddressFile)), _sSubmitCode, _Count);
           this.Parent.Status = FenveviaDropConfigMonitor.StatusType.Good;
-          this.Parent.FilesPosted++;
+          lock (this.Parent) this.Parent.FilesPosted++;
         }
         else
         {
@@ -133,7 +133,7 @@ namespace DropClientService
             // The error code goes into the failed file name so the failures of different files can
             // be told apart in the folder.
             this.Parent.Status = FenveviaDropConfigMonitor.StatusType.PostFailure;
-            this.Parent.FilesFailed++;
+            lock (this.Parent) this.Parent.FilesFailed++;
             Utils.FileForceMove(_sAddressFile,
               Path.Combine(this.DropConfig.FailedFolder, GetSubmitCodeStampedFilename(_sAddressFile, _sSubmitCode, _PLEX.Code)));
 
@@ -311,7 +311,7 @@ namespace DropClientService
             for (int nTime = 0; nTime < 10; nTime++)
             {
               Thread.Sleep(500);
-              if (bRun == false)
+              if (FenveviaFolderMonitor.m_bStopNow)
               { break; }
             }
           }
@@ -335,7 +335,7 @@ namespace DropClientService
     /// Looks for a letter file with the same base name as the CSV, in pdf, doc, docx or rtf format.
     /// The first match is locked, converted from Word if needed, renamed with the in-progress
     /// suffix and loaded. Returns null when there is no match, the file is locked, conversion gives
-    /// no file, or any exception occurs.
+    /// no file, or any exception occurs; a letter that fails to load goes to the failed folder.
     /// </summary>
     protected static FenveviaClientLetterInfo GetMatchingLetter(FenveviaMergeFolderMonitor _MFM,
       DirectoryInfo _diMerge, string _sCurrentCsvFileName)
@@ -389,6 +389,13 @@ namespace DropClientService
       catch (Exception _ex)
       {
         FenveviaTracer.Error(_ex);
+        // A letter that fails to load after its rename goes to the failed folder, with the error logged.
+        if (CLIBase != null)
+        {
+          Utils.FileForceMove(CLIBase.PdfFileName, Path.Combine(_MFM.DropConfig.FailedFolder, _MFM.GetTimeStampedFilename(CLIBase.PdfFileName)));
+          _MFM.Parent.Logger.AddMessage('E', "Config '{0}' The base letter could not be loaded: {1} {2}", _MFM.Title, Path.GetFileName(StripInProgressSuffix(CLIBase.PdfFileName)), _ex.Message);
+          CLIBase = null;
+        }
       }
 
       FenveviaTracer.Trace("() - returns {0}", CLIBase);

@@ -115,10 +115,6 @@ namespace DropClientService
                                                 try
                                                 {
                                                     clientLetterInfo.LoadFromPdfFile();
-                                                }
-                                                catch
-                                                {
-                                                }
 
                                                 //split the file
                                                 var letters = new FenveviaClientSplitLetterInfo[] { };
@@ -136,6 +132,7 @@ namespace DropClientService
                                                 }
 
                                                 //extract split files to inbox
+                                                var extracted = 0;
                                                 foreach (var l in letters)
                                                 {
                                                     var newLetter = l.ExtractLetterInfo();
@@ -144,11 +141,17 @@ namespace DropClientService
                                                     // and the Inbox monitor will pick it up.
                                                     var letterFileName = StripInProgressSuffix(Path.GetFileName(newLetter.PdfFileName));
                                                     Utils.FileForceMove(newLetter.PdfFileName, Path.Combine(folderMon.DropConfig.InboxFolder, letterFileName));
+                                                    extracted++;
                                                     // Stopping partway through leaves the rest of the
-                                                    // split letters unextracted, yet the original is
-                                                    // still moved to Done below.
+                                                    // split letters unextracted, so the original goes
+                                                    // back under its own name to be split again.
                                                     if (FenveviaFolderMonitor.m_bStopNow) { break; }
                                                     Thread.Sleep(0);
+                                                }
+                                                if (extracted < letters.Length)
+                                                {
+                                                    Utils.FileForceMove(clientLetterInfo.PdfFileName, pdfFileName);
+                                                    break;
                                                 }
                                                 FenveviaTracer.Info("() [{0}] - Finished splitting {1} items. Time taken {2}", folderMon.Title, letters.Length, FenveviaTracer.TimeDiff(timer));
 
@@ -159,6 +162,15 @@ namespace DropClientService
                                                 // repeated splits of files with the same name do not
                                                 // collide in the Done folder.
                                                 Utils.FileForceMove(clientLetterInfo.PdfFileName, Path.Combine(folderMon.DropConfig.DoneFolder, folderMon.GetTimeStampedFilename(clientLetterInfo.PdfFileName)));
+                                                }
+                                                catch (Exception ex)
+                                                {
+                                                    // A document that can't be loaded, split or moved goes to the
+                                                    // failed folder rather than stay under its in-progress name.
+                                                    FenveviaTracer.Error(ex);
+                                                    Utils.FileForceMove(clientLetterInfo.PdfFileName, Path.Combine(folderMon.DropConfig.FailedFolder, folderMon.GetTimeStampedFilename(clientLetterInfo.PdfFileName)));
+                                                    folderMon.Parent.Logger.AddMessage('E', "Config '{0}' File '{1}' could not be split: {2}", folderMon.Title, Path.GetFileName(pdfFileName), ex.Message);
+                                                }
 
                                             } // valid pdf file
                                         } // Access file
@@ -190,7 +202,7 @@ namespace DropClientService
                             for (int i = 0; i < 10; i++)
                             {
                                 Thread.Sleep(500);
-                                if (!RunLoop)
+                                if (FenveviaFolderMonitor.m_bStopNow)
                                     break;
                             }
                         } // (m_bStopNow)

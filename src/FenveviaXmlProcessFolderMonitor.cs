@@ -262,7 +262,7 @@ namespace DropClientService
             for (int nTime = 0; nTime < 10; nTime++)
             {
               Thread.Sleep(500);
-              if (bRun == false)
+              if (FenveviaFolderMonitor.m_bStopNow)
               { break; }
             }
           }

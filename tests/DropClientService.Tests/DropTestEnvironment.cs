@@ -82,8 +82,6 @@ namespace DropClientService.Tests
             if (m_Service == null)
                 return;
             typeof(DropClientService).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(m_Service, null);
-            // The service's process ends after OnStop; here its timer must end with it.
-            ((IDisposable)typeof(DropClientService).GetField("m_UpdateTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m_Service)).Dispose();
             m_Service.Dispose();
             m_Service = null;
         }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Raldator.LibUtils;
 using WebApiServer;
 using Xunit;
@@ -39,6 +40,13 @@ namespace DropClientService.Tests
                 string sCode = Utils.GetSubmitCodeFromFilename(d.WaitForFile("posted", "m_SC*.csv"));
                 Assert.True(File.Exists(d.Env.Folder("posted/m_SC[" + sCode + "].pdf")));
                 Assert.True(File.Exists(Path.Combine(d.Api.Folder, sCode + ".pdf")));
+
+                // a letter that isn't a PDF goes to Failed and its CSV waits
+                File.WriteAllText(d.Env.Folder("merge/x.csv"), "name,town\nCy,Hull\n");
+                File.WriteAllText(d.Env.Folder("merge/x.pdf"), "");
+                Assert.NotNull(d.WaitForFile("failed", "x.pdf_*.pdf"));
+                Assert.Contains("The base letter could not be loaded: x.pdf", d.Env.ReadLog());
+                Assert.Equal(new[] { "x.csv" }, Directory.GetFiles(d.Env.Folder("merge")).Select(Path.GetFileName));
 
                 d.Api.Mode = Server.PostMode.Reject;
                 File.WriteAllText(d.Env.Folder("merge/r.csv"), "name,town\nBob,York\n");

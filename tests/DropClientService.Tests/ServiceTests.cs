@@ -40,7 +40,7 @@ namespace DropClientService.Tests
                 settings[Path.Combine(sSecond, "logs")] = env.Folder("logs2");
                 settings["allconfigs"] = sFirst + ";" + sSecond;
 
-                env.StartService();
+                Assert.Equal(ProductSettings.GetServiceName(ProductSettings.Feature.Drop), env.StartService().ServiceName);
                 FenveviaDropConfigMonitor first = DropClientService.DropConfigMonitors.Single();
                 Assert.Equal("root", first.Configuration.Title);
                 Assert.True(DropTestEnvironment.WaitFor(() => !first.FinishedProcessing));

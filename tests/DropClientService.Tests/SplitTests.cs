@@ -51,10 +51,15 @@ namespace DropClientService.Tests
             {
                 env.Set("splittype", "1");
                 env.Set("splitpages", "2");
+                // a document that isn't a PDF goes to Failed, first as the older
+                File.WriteAllText(Path.Combine(env.Folder("split"), "bad.pdf"), "");
+                File.SetLastWriteTime(Path.Combine(env.Folder("split"), "bad.pdf"), DateTime.Now.AddMinutes(-1));
                 MakePdf(Path.Combine(env.Folder("split"), "big.pdf"),
                     Enumerable.Range(1, 5).Select(i => new[] { ("Page " + i, 50.0, 700.0) }).ToArray());
 
                 string[] letters = SplitInService(env, 3, 1);
+                Assert.Single(Directory.GetFiles(env.Folder("failed"), "bad.pdf_*.pdf"));
+                Assert.Contains("File 'bad.pdf' could not be split", env.ReadLog());
 
                 Assert.Equal(new[] { "big_1.pdf", "big_2.pdf", "big_3.pdf" }, letters.Select(Path.GetFileName));
                 Assert.Equal(new[] { 2, 2, 1 }, PageCounts(letters));
